@@ -20,7 +20,7 @@ namespace Cydavio {
             // Only relative paths under the fixed API base are accepted, so a caller cannot point
             // the bearer token at another host or climb out of the base path.
             if (!path.StartsWith("/") || path.Contains("..") || path.Contains("://")) throw new InvalidOperationException("E_API_PATH");
-            using (var request = new HttpRequestMessage(body == null ? HttpMethod.Get : HttpMethod.Post, "https://portal.example/cydavio/api/v1" + path)) {
+            using (var request = new HttpRequestMessage(body == null ? HttpMethod.Get : HttpMethod.Post, Product.Api + path)) {
                 if (auth) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", vault.Get("access"));
                 if (body != null) request.Content = new StringContent(Json.Write(body), Encoding.UTF8, "application/json");
                 using (var response = await http.SendAsync(request)) {

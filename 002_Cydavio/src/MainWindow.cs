@@ -206,7 +206,7 @@ public sealed class MainWindow : Form {
      }
     } else if(!Security.LoginAllowed(e.Uri)){e.Cancel=true;detail.Text="已阻止非官方登录跳转。";}
    };
-   web.Navigate("https://portal.example/vpn");
+   web.Navigate(Product.Login);
   }catch{
    // A failure from an attempt that was already superseded must not close the panel that a newer
    // attempt has opened.
