@@ -120,7 +120,7 @@ public sealed class MainWindow : Form {
    cancel.Click+=delegate{dialog.DialogResult=DialogResult.Cancel;dialog.Close();};
    add.Click+=delegate{using(var pick=new OpenFileDialog{Title="选择已安装应用程序",Filter="应用程序 (*.exe)|*.exe",CheckFileExists=true,Multiselect=false}){
     // Duplicates are matched without regard to case, because Windows paths ignore case.
-    if(pick.ShowDialog(dialog)==DialogResult.OK&&!list.Items.Cast<DirectAppEntry>().Any(x=>string.Equals(x.Path,pick.FileName,StringComparison.OrdinalIgnoreCase))){var entry=new DirectAppEntry(Path.GetFileNameWithoutExtension(pick.FileName),Path.GetFullPath(pick.FileName));int item=list.Items.Add(entry);list.SetItemChecked(item,true);}
+    if(pick.ShowDialog(dialog)==DialogResult.OK&&!list.Items.Cast<DirectAppEntry>().Any(x=>string.Equals(x.Path,pick.FileName,StringComparison.OrdinalIgnoreCase))){var entry=new DirectAppEntry(Path.GetFileNameWithoutExtension(pick.FileName),Path.GetFullPath(pick.FileName));list.Items.Add(entry,true);}
    }};
    toolbar.Controls.Add(save);toolbar.Controls.Add(cancel);toolbar.Controls.Add(add);dialog.Controls.Add(list);dialog.Controls.Add(toolbar);dialog.Controls.Add(note);dialog.AcceptButton=save;dialog.CancelButton=cancel;dialog.ShowDialog(this);RefreshAccount();
   }
