@@ -13,7 +13,7 @@ public sealed class TunnelService : ServiceBase {
  Tunnel tunnel;
  Timer timer;
  readonly CancellationTokenSource stop=new CancellationTokenSource();
- public TunnelService(){ServiceName="CYDAVIOCandidate1";CanStop=true;CanShutdown=true;AutoLog=false;}
+ public TunnelService(){ServiceName=Product.Service;CanStop=true;CanShutdown=true;AutoLog=false;}
  protected override void OnStart(string[] args){
   if(!Product.Installed)throw new InvalidOperationException("Install required");
   Tunnel.CleanStaleSessions();
@@ -26,7 +26,7 @@ public sealed class TunnelService : ServiceBase {
   while(!stop.IsCancellationRequested){
    // The DACL is protected and inherits nothing. The network deny overrides the allows. A failed
    // wait disposes the pipe, and other errors retry after one second.
-   try{var sec=new PipeSecurity();sec.SetAccessRuleProtection(true,false);sec.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.NetworkSid,null),PipeAccessRights.FullControl,AccessControlType.Deny));sec.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.InteractiveSid,null),PipeAccessRights.ReadWrite,AccessControlType.Allow));sec.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid,null),PipeAccessRights.FullControl,AccessControlType.Allow));var p=new NamedPipeServerStream("CYDAVIOCandidate1.Local",PipeDirection.InOut,4,PipeTransmissionMode.Byte,PipeOptions.Asynchronous,65536,65536,sec);try{await p.WaitForConnectionAsync(stop.Token);}catch{p.Dispose();throw;}Dispatch(()=>Client(p));}catch(OperationCanceledException){break;}catch{await Task.Delay(1000);}
+   try{var sec=new PipeSecurity();sec.SetAccessRuleProtection(true,false);sec.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.NetworkSid,null),PipeAccessRights.FullControl,AccessControlType.Deny));sec.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.InteractiveSid,null),PipeAccessRights.ReadWrite,AccessControlType.Allow));sec.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid,null),PipeAccessRights.FullControl,AccessControlType.Allow));var p=new NamedPipeServerStream(Product.Pipe,PipeDirection.InOut,4,PipeTransmissionMode.Byte,PipeOptions.Asynchronous,65536,65536,sec);try{await p.WaitForConnectionAsync(stop.Token);}catch{p.Dispose();throw;}Dispatch(()=>Client(p));}catch(OperationCanceledException){break;}catch{await Task.Delay(1000);}
   }
  }
  /// <summary>

@@ -274,7 +274,7 @@ public sealed class MainWindow : Form {
  /// The failure file keeps the last stage that had a code, while the stage file is overwritten on
  /// every call. Write errors are ignored.
  /// </summary>
- void RecordConnectionStage(string stage,string code){try{string safe=Regex.IsMatch(code,"^E_[A-Z0-9_]{1,60}$")?code:"";string payload=Json.Write(Json.Map("utc",DateTime.UtcNow.ToString("o"),"stage",stage,"error",safe,"version","0.1.0-rc19"));File.WriteAllText(Path.Combine(Product.UserDir,"connection-stage.json"),payload);if(safe!="")File.WriteAllText(Path.Combine(Product.UserDir,"last-connection-failure.json"),payload);}catch{}}
+ void RecordConnectionStage(string stage,string code){try{string safe=Regex.IsMatch(code,"^E_[A-Z0-9_]{1,60}$")?code:"";string payload=Json.Write(Json.Map("utc",DateTime.UtcNow.ToString("o"),"stage",stage,"error",safe,"version",Product.Version));File.WriteAllText(Path.Combine(Product.UserDir,"connection-stage.json"),payload);if(safe!="")File.WriteAllText(Path.Combine(Product.UserDir,"last-connection-failure.json"),payload);}catch{}}
  void ResetTraffic(){
   trafficBaseRx=trafficBaseTx=lastTrafficRx=lastTrafficTx=-1;lastTrafficAt=DateTime.MinValue;
   traffic.Text="实时速率  ↓ 0 Kbps   ↑ 0 Kbps\n本次 VPN 流量  ↓ 0 B   ↑ 0 B";
