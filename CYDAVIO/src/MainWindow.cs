@@ -239,23 +239,20 @@ public sealed class MainWindow : Form {
    }
    RecordConnectionStage("service-check","");
    if(!Product.Installed){throw new InvalidOperationException("E_INSTALL");}
-   var state=await Wire.Request(Json.Map("command","status"));
-   var service=(Dictionary<string,object>)state;
+   var service=await Wire.Request(Json.Map("command","status"));
    // BUSY from the service means another Windows session owns it; connecting from here is refused.
    if(Json.Str(service,"state")=="BUSY"){throw new InvalidOperationException("E_OTHER_SESSION");}
    // The route scan runs off the UI thread, so the window stays responsive.
    bool otherVpn=await Task.Run(()=>NetworkGuard.Conflict());if(otherVpn) throw new InvalidOperationException("E_OTHER_VPN");
    status.Text="正在获取连接信息…";detail.Text="自动检查账号和本机设备。";RecordConnectionStage("account-profile","");
-   Dictionary<string,object> prepared=await api.Prepare();
-   Dictionary<string,object> selected=(Dictionary<string,object>)prepared;
-   Profile.Parse(Json.Str(selected,"profile"));
+   var prepared=await api.Prepare();
+   Profile.Parse(Json.Str(prepared,"profile"));
    // The start time is taken 2 seconds before now, so traffic the server stamps at the same second
    // still counts for "after=started"; for example, a start at 1700000000 is sent as 1699999998.
-   device=Convert.ToInt32(selected["id"]).ToString();started=(long)(DateTime.UtcNow-new DateTime(1970,1,1)).TotalSeconds-2;proof=false;lastProof=DateTime.MinValue;ResetTraffic();
+   device=Convert.ToInt32(prepared["id"]).ToString();started=(long)(DateTime.UtcNow-new DateTime(1970,1,1)).TotalSeconds-2;proof=false;lastProof=DateTime.MinValue;ResetTraffic();
    RecordConnectionStage("service-connect","");
-   var con=await Wire.Request(Json.Map("command","connect","profile",selected["profile"],
+   var connection=await Wire.Request(Json.Map("command","connect","profile",prepared["profile"],
     "global",compatibility.Checked,"direct_app_paths",WindowsAppBypass.EffectivePaths(WindowsAppBypass.IsEnabled(vault),WindowsAppBypass.Read(vault))));
-   var connection=(Dictionary<string,object>)con;
    string error=Json.Str(connection,"error");if(error!=""){throw new InvalidOperationException(error);}
    active=true;status.Text="正在连接…";detail.Text="正在验证隧道与实际网络。";action.Text="断开";
   }catch(Exception ex){
@@ -319,7 +316,7 @@ public sealed class MainWindow : Form {
     if(!proof||(DateTime.UtcNow-lastProof).TotalSeconds>45){
      stage="account-proof";
      try{
-      var data=Json.Obj(await api.Call("/devices/"+device+"/connection?after="+started,null,true,true));c=data;
+      c=Json.Obj(await api.Call("/devices/"+device+"/connection?after="+started,null,true,true));
      }catch(Exception proofError){
       FaultTrace.Record(stage,proofError,"",false,0);string apiCode=proofError.Message.StartsWith("E_API_")?proofError.Message:"E_STATUS_QUERY";
       // Network errors, timeouts, 408, 429 and any 5xx count as transient. They keep the tunnel
@@ -336,7 +333,7 @@ public sealed class MainWindow : Form {
     }
     if(c==null){
      try{
-      var data=Json.Obj(await api.Call("/devices/"+device+"/connection?after="+started,null,true,true));c=data;
+      c=Json.Obj(await api.Call("/devices/"+device+"/connection?after="+started,null,true,true));
      }catch{}
     }
     if(c!=null&&Json.Bool(c,"connected")){try{UpdateTraffic(c);}catch(Exception trafficError){FaultTrace.Record("traffic-display",trafficError,"",false,0);}}
