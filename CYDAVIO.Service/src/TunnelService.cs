@@ -52,7 +52,7 @@ public sealed class TunnelService : ServiceBase {
  /// </summary>
  protected override void OnStop(){stop.Cancel();if(timer!=null)timer.Dispose();if(tunnel!=null)tunnel.Stop();}
  protected override void OnShutdown(){OnStop();}
- static void Main(){ServicePointManager.SecurityProtocol=System.Net.SecurityProtocolType.Tls12;ServiceBase.Run(new TunnelService());}
+ static void Main(){ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;ServiceBase.Run(new TunnelService());}
 }
 public static class BuildPins {
  public const string Engine="6ac25fcb26afe8e1bea24b6e6e80805bf884a33232d12e2d78dfa0b6c529ac14";
